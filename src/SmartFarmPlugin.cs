@@ -1,9 +1,9 @@
 /*
- * Lets three wild berry bushes be planted as regrowing crops, plants in a square grid, adds area
- * harvesting and shows growth progress, all through Harmony patches on the game's types. On scene
- * and player load it clones each wild bush prefab into a hidden piece named with the
- * "Dorvovik_Plant_" prefix that costs one berry, and registers it with the network scene and the
- * cultivator's piece table. When such a piece or any Plant piece is placed, the PlacePiece postfix
+ * Lets wild plants (berry bushes, mushrooms, flowers and wild vegetables) be planted as regrowing
+ * crops, plants in a square grid, adds area harvesting and shows growth progress, all through
+ * Harmony patches on the game's types. On scene and player load it clones each wild plant prefab
+ * into a hidden piece named with the "Dorvovik_Plant_" prefix that costs one of its seed item, and
+ * registers it with the network scene and the cultivator's piece table. When such a piece or any Plant piece is placed, the PlacePiece postfix
  * spawns plants at the centre and, with Left Shift held, across a rotated grid that Update
  * previews with marker cubes every frame. Bushes planted this way carry a flag and a plant time in
  * their ZDO. The Pickable patches read these to regrow the bush after the configured minutes,
@@ -61,14 +61,26 @@ namespace ObteLin
         public static ConfigEntry<int> YetismeSuresiDakika; 
 
         /// <summary>
-        /// Keys are seed item prefab names and values are bush prefab names in ZNetScene; the key
-        /// forms the clone name suffix and is used again to find the bush when planting.
+        /// Keys are seed item prefab names and values are wild plant prefab names in ZNetScene; the key
+        /// forms the clone name suffix and is used again to find the plant when planting.
         /// </summary>
         private static readonly Dictionary<string, string> YabaniBitkiHaritasi = new Dictionary<string, string>
         {
             { "Raspberry", "RaspberryBush" },
             { "Blueberries", "BlueberryBush" },
-            { "Cloudberry", "CloudberryBush" }
+            { "Cloudberry", "CloudberryBush" },
+            { "Mushroom", "Pickable_Mushroom" },
+            { "MushroomYellow", "Pickable_Mushroom_yellow" },
+            { "MushroomBlue", "Pickable_Mushroom_blue" },
+            { "Dandelion", "Pickable_Dandelion" },
+            { "Thistle", "Pickable_Thistle" },
+            { "MushroomJotunPuffs", "Pickable_Mushroom_JotunPuffs" },
+            { "MushroomMagecap", "Pickable_Mushroom_Magecap" },
+            { "SmokePuff", "Pickable_SmokePuff" },
+            { "Fiddleheadfern", "Pickable_Fiddlehead" },
+            { "Carrot", "Pickable_Carrot" },
+            { "Turnip", "Pickable_Turnip" },
+            { "Onion", "Pickable_Onion" }
         };
 
         /// <summary>
@@ -336,9 +348,9 @@ namespace ObteLin
         }
 
         /// <summary>
-        /// Spawns a plant and returns it. For cloned pieces it looks up the bush prefab by the
-        /// piece name from index 14 and falls back to spawning the clone prefab when that lookup
-        /// finds nothing.
+        /// Spawns a plant and returns it. For cloned pieces it looks up the wild plant prefab by the
+        /// seed name that follows the 15-character "Dorvovik_Plant_" prefix; only if that prefab is
+        /// gone does it spawn the clone prefab instead.
         /// </summary>
         private static GameObject GercekBitkiDik(Piece piece, Vector3 pos, Quaternion rot, long creatorId)
         {
@@ -347,7 +359,7 @@ namespace ObteLin
 
             if (ozelBitkiMi && ZNetScene.instance != null)
             {
-                string tohumAdi = piece.name.Substring(14); 
+                string tohumAdi = piece.name.Substring("Dorvovik_Plant_".Length);
                 if (YabaniBitkiHaritasi.TryGetValue(tohumAdi, out string gercekPrefabAdi))
                 {
                     GameObject temiz = ZNetScene.instance.GetPrefab(gercekPrefabAdi);
