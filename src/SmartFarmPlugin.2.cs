@@ -410,7 +410,7 @@ namespace ObteLin
                 }
                 else
                 {
-                    GameObject nokta = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                    GameObject nokta = GameObject.CreatePrimitive(PrimitiveType.Cube);
                     nokta.name = "Dorvovik_FarmGridMarker";
                     // Without a collider, the markers are not hit by physics queries such as the
                     // OverlapSphere used when planting.
@@ -443,7 +443,7 @@ namespace ObteLin
                     Vector3 pos = merkez + worldOffset;
 
                     float zemin;
-                    // The small lift keeps the quad from sinking into or flickering against the
+                    // The small lift keeps the marker from sinking into or flickering against the
                     // ground.
                     if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(pos, out zemin)) pos.y = zemin + 0.04f;
                     bool uygun = true;
