@@ -22,9 +22,9 @@ using System.Reflection;
 namespace ObteLin
 {
     /// <summary>
-    /// The GUID here repeats ModGUID, which is also used as the Harmony instance id.
+    /// ModGUID is also used as the Harmony instance id.
     /// </summary>
-    [BepInPlugin("com.dorvovik.smartfarm", "ObteLin", "5.0.0")]
+    [BepInPlugin(ModGUID, ModName, ModVersion)]
     [BepInDependency("com.dorvovik.core", BepInDependency.DependencyFlags.HardDependency)]
     public class SmartFarmPlugin : BaseUnityPlugin
     {
@@ -94,7 +94,7 @@ namespace ObteLin
         /// </summary>
         private static readonly Dictionary<string, GameObject> olusturulanPrefablar = new Dictionary<string, GameObject>();
 
-        // 1. IZGARA SABLONU
+        // IZGARA SABLONU
         private static Material sablonMateryal;
         /// <summary>
         /// Reused marker cubes, resized to size squared whenever the preview is shown.
@@ -425,7 +425,7 @@ namespace ObteLin
         }
 
         // ==========================================
-        // 2. SAHTE FIDANIN ETIKET VE VERIM DONGUSU
+        // SAHTE FIDANIN ETIKET VE VERIM DONGUSU
         // ==========================================
         [HarmonyPatch(typeof(Pickable), "Awake")]
         [HarmonyPostfix]
@@ -526,7 +526,7 @@ namespace ObteLin
         }
 
         // ==========================================
-        // 3. EKILEN BITKILERDEN VERIMLI HASAT
+        // EKILEN BITKILERDEN VERIMLI HASAT
         // ==========================================
         [HarmonyPatch(typeof(Pickable), "Interact")]
         [HarmonyPrefix]
