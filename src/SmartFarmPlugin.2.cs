@@ -188,8 +188,8 @@ namespace ObteLin
             // A fresh placement is matched by its name prefix, which still matches with a
             // "(Clone)" suffix. After a reload, the ZDO flag written below identifies it.
             // UpdateRespawn, Interact and hover text check only the flag.
-            bool arkadasimiz = __instance.name.StartsWith("Dorvovik_Plant_") || nView.GetZDO().GetBool("Dorvovik_TarlaBitkisi", false);
-            if (!arkadasimiz) return;
+            bool ozelMi = __instance.name.StartsWith("Dorvovik_Plant_") || nView.GetZDO().GetBool("Dorvovik_TarlaBitkisi", false);
+            if (!ozelMi) return;
 
             nView.GetZDO().Set("Dorvovik_TarlaBitkisi", true);
 
@@ -227,7 +227,7 @@ namespace ObteLin
             double gecenZaman = ZNet.instance.GetTimeSeconds() - ekimSaniye;
             // Minutes are turned into seconds, so 45 gives 2700 s. Regrowth counts from the
             // timestamp written at planting or at the last harvest.
-            double gereken = (double)YetismeSuresiDakika.Value * 60.0;
+            double gereken = YetismeSuresiDakika.Value * 60.0;
 
             if (gecenZaman >= gereken)
             {
@@ -305,24 +305,24 @@ namespace ObteLin
             if (nView.GetZDO().GetBool("Dorvovik_TarlaBitkisi", false))
             {
                 bool toplanmisMi = nView.GetZDO().GetBool("picked", false);
-                string artikName = __instance.GetHoverName();
+                string displayName = __instance.GetHoverName();
 
                 if (!toplanmisMi)
                 {
-                    __result = $"{artikName} (Hasada Hazir - {HasatMiktari.Value}x)\n[E] Topla  |  [Sol Shift + E] Toplu Hasat";
+                    __result = $"{displayName} (Hasada Hazir - {HasatMiktari.Value}x)\n[E] Topla  |  [Sol Shift + E] Toplu Hasat";
                 }
                 else
                 {
                     float ekimSaniye = nView.GetZDO().GetFloat("Dorvovik_EkimSaniye", 0f);
                     double gecen = ZNet.instance.GetTimeSeconds() - ekimSaniye;
-                    double gereken = (double)YetismeSuresiDakika.Value * 60.0;
+                    double gereken = YetismeSuresiDakika.Value * 60.0;
                     // For example, with a 2700 s requirement and 1000 s elapsed, this shows 37%
                     // with 1700 s left, displayed as 28:20.
                     float yuzde = Mathf.Clamp01((float)(gecen / gereken)) * 100f;
                     int kalanSaniye = Mathf.Max(0, Mathf.CeilToInt((float)(gereken - gecen)));
                     int dakika = kalanSaniye / 60;
                     int saniye = kalanSaniye % 60;
-                    __result = $"{artikName}\nYetisme Durumu: %{Mathf.FloorToInt(yuzde)} (Kalan Sure: {dakika:00}:{saniye:00})";
+                    __result = $"{displayName}\nYetisme Durumu: %{Mathf.FloorToInt(yuzde)} (Kalan Sure: {dakika:00}:{saniye:00})";
                 }
             }
             else
@@ -500,7 +500,7 @@ namespace ObteLin
                         float offsetZ = (baslangic + y) * adim;
                         // The centre cell is the piece the game just placed. With an even boyut no
                         // cell is at zero, so none is skipped here.
-                        if (Mathf.Abs(offsetX) == 0f && Mathf.Abs(offsetZ) == 0f) continue;
+                        if (offsetX == 0f && offsetZ == 0f) continue;
 
                         // Requirements are checked before every cell, and the whole grid stops as
                         // soon as the player cannot afford the next one.
